@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace backuper {
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : Application {
+    }
+}
