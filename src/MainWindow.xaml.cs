@@ -50,14 +50,19 @@ namespace backuper {
         private void getTreeFilesRec(String path, String basedir, List<ItemData> array) {
             var directories = Directory.GetDirectories(path);
             foreach (string entry in directories) {
-                getTreeFilesRec(entry, basedir, array);
+                try {
+                    getTreeFilesRec(entry, basedir, array);
+                }
+                catch (UnauthorizedAccessException e) {
+                    System.Windows.MessageBox.Show(e.Message);
+                }
             }
             string[] files = Directory.GetFiles(path);
             foreach (string entry in files) {
                 // Stores the path relative to basedir, e.g. "C:\src\a\b.txt" with basedir "C:\src"
-                // becomes "\a\b.txt", so the same key matches on both sides and can be appended to
-                // either base.
-                ItemData data = new ItemData(File.GetLastWriteTime(entry), entry.Replace(basedir, ""));
+                // (or "C:\a\b.txt" with the drive root "C:\") becomes "\a\b.txt", so the same key
+                // matches on both sides and can be appended to either base.
+                ItemData data = new ItemData(File.GetLastWriteTime(entry), entry.Replace(basedir.TrimEnd(Path.DirectorySeparatorChar), ""));
                 array.Add(data);
             }
         }
@@ -95,14 +100,15 @@ namespace backuper {
 
         private void btnBackup_Click(object sender, RoutedEventArgs e) {
             // The worker gets the same toCopy list instance, so the list must not be cleared or
-            // refilled while the copy thread runs; both buttons are disabled below for that
-            // reason.
+            // refilled while the copy thread runs; the three buttons that start an analysis or a
+            // backup are disabled below for that reason.
             CopyFiles self = new CopyFiles(toCopy, rightBase, leftBase, cbEnd, cbAdvancement);
             ThreadStart stcopy = new ThreadStart(self.copy);
             Thread copy = new Thread(stcopy);
             copy.Start();
             btnAnalyse.IsEnabled = false;
             btnBackup.IsEnabled = false;
+            btnAnalyseBackup.IsEnabled = false;
         }
 
         /// <summary>
@@ -132,13 +138,15 @@ namespace backuper {
             }
             btnAnalyse.IsEnabled = true;
             btnBackup.IsEnabled = true;
+            btnAnalyseBackup.IsEnabled = true;
             txbStatus.Text = "bereit";
         }
 
         private void Button_Click(object sender, RoutedEventArgs e) {
             // Passing null for the event args is fine because neither handler reads its arguments.
             btnAnalyse_Click(this, null);
-            btnBackup_Click(this, null);
+            // The analysis enables Backup only when both folders are chosen.
+            if (btnBackup.IsEnabled) btnBackup_Click(this, null);
         }
     }
 
@@ -170,10 +178,10 @@ namespace backuper {
                 if (i % 10 == 0) callbackBetween(i);
                 FileInfo dst = new FileInfo(baseDest + toCopy[i]);
                 FileInfo src = new FileInfo(baseSource + toCopy[i]);
-                // Creates the missing subfolder chain so the source tree structure is kept; does
-                // nothing if it already exists.
-                dst.Directory.Create();
                 try {
+                    // Creates the missing subfolder chain so the source tree structure is kept; does
+                    // nothing if it already exists.
+                    dst.Directory.Create();
                     // Overwrite is true because older destination files are queued too.
                     File.Copy(src.FullName, dst.FullName, true);
                 }
