@@ -77,11 +77,11 @@ namespace backuper {
             foreach (var left in leftFiles) {
                 // Matching is by relative path only; each source file does a linear scan of the
                 // destination list.
-                ItemData right = rightFiles.Find(x => x.fullPath == left.fullPath);
+                ItemData right = rightFiles.Find(x => x.relativePath == left.relativePath);
                 // A file is queued when absent from the destination or when the destination copy
                 // has an older write time; an equal or newer destination copy is skipped.
                 if (right == null || right.lastEdit < left.lastEdit) {
-                    toCopy.Add(left.fullPath);
+                    toCopy.Add(left.relativePath);
                 }
                 
             }
@@ -195,19 +195,19 @@ namespace backuper {
 
     class ItemData {
         public DateTime lastEdit;
-        public string fullPath;
+        public string relativePath;
         public bool isDirectory = false;
-        public ItemData(DateTime lastEdit, String fullpath) {
+        public ItemData(DateTime lastEdit, String relativePath) {
             this.lastEdit = lastEdit;
-            this.fullPath = fullpath;
+            this.relativePath = relativePath;
         }
-        public ItemData(String fullpath) {
+        public ItemData(String relativePath) {
             this.isDirectory = true;
-            this.fullPath = fullpath;
+            this.relativePath = relativePath;
         }
 
         public bool Equals(ItemData other) {
-            if (this.fullPath == other.fullPath) {
+            if (this.relativePath == other.relativePath) {
                 return true;
             }
             else {
