@@ -91,8 +91,7 @@ namespace backuper {
             txbFilesToCopy.SelectAll();
             txbFilesToCopy.Selection.Text = "";
             foreach (var path in toCopy) {
-                string temp = leftBase+path + "\n";
-                txbFilesToCopy.AppendText(temp);
+                txbFilesToCopy.AppendText(leftBase + path + "\n");
             }
 
             btnBackup.IsEnabled = true;
