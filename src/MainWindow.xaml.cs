@@ -101,9 +101,8 @@ namespace backuper {
             // The worker gets the same toCopy list instance, so the list must not be cleared or
             // refilled while the copy thread runs; the three buttons that start an analysis or a
             // backup are disabled below for that reason.
-            CopyFiles self = new CopyFiles(toCopy, rightBase, leftBase, cbEnd, cbAdvancement);
-            ThreadStart stcopy = new ThreadStart(self.copy);
-            Thread copy = new Thread(stcopy);
+            CopyFiles copyFiles = new CopyFiles(toCopy, rightBase, leftBase, cbEnd, cbAdvancement);
+            Thread copy = new Thread(copyFiles.copy);
             copy.Start();
             btnAnalyse.IsEnabled = false;
             btnBackup.IsEnabled = false;
